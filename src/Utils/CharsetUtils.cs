@@ -2,7 +2,7 @@ using System.Text;
 
 namespace TORDAFEN.NET.Utils
 {
-    public class CharsetUtils
+    public static class CharsetUtils
     {
         public const int CODE_PAGE_KOREAN = 949; // UHCKR
         public const int CODE_PAGE_EUC_KR = 51949;
@@ -15,16 +15,16 @@ namespace TORDAFEN.NET.Utils
         /// <summary>
         /// Ascii
         /// </summary>
-        public static byte[] Change(string s)
+        public static byte[] Change(this string s)
         {
             return Change(s, Encoding.ASCII);
         }
 
-        public static byte[] Change(string s, Encoding e)
+        public static byte[] Change(this string s, Encoding e)
         {
             return e.GetBytes(s);
         }
-        public static byte[] Change(string s, int codepage)
+        public static byte[] Change(this string s, int codepage)
         {
             Encoding e = Encoding.GetEncoding(codepage);
             return Change(s, e);
@@ -33,18 +33,18 @@ namespace TORDAFEN.NET.Utils
         /// <summary>
         /// Ascii
         /// </summary>
-        public static string Change(byte[] bs)
+        public static string Change(this byte[] bs)
         {
             return Change(bs, Encoding.ASCII);
         }
 
-        public static string Change(byte[] bs, Encoding e)
+        public static string Change(this byte[] bs, Encoding e)
         {
             // Changes the caller's array in place: NUL bytes become spaces before decoding.
             BitUtils.ReplaceNullToSpace(bs);
             return e.GetString(bs);
         }
-        public static string Change(byte[] bs, int codepage)
+        public static string Change(this byte[] bs, int codepage)
         {
             Encoding e = Encoding.GetEncoding(codepage);
             return Change(bs, e);
