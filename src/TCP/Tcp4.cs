@@ -46,13 +46,14 @@ namespace TORDAFEN.NET.TCP {
         }
 
         /// <summary>
-        /// Maps a receive timeout (inner SocketError.TimedOut) to SocketTimeoutException; every
+        /// Maps a receive timeout (inner SocketError.TimedOut, or WouldBlock as Mono on Linux
+        /// reports it) to SocketTimeoutException; every
         /// other IOException is returned unchanged.
         /// </summary>
         private IOException ChkException(IOException e) {
             if (e.InnerException is SocketException) {
                 var i = e.InnerException as SocketException;
-                if (i != null && i.SocketErrorCode == SocketError.TimedOut) {
+                if (i != null && (i.SocketErrorCode == SocketError.TimedOut || i.SocketErrorCode == SocketError.WouldBlock)) {
                     return new SocketTimeoutException(e.Message);
                 }
             }

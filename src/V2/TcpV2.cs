@@ -266,6 +266,7 @@ namespace TORDAFEN.NET.V2
                 switch (e2.SocketErrorCode)
                 {
                     case SocketError.TimedOut:
+                    case SocketError.WouldBlock: // a receive timeout as Mono on Linux reports it
                         return new SocketTimeoutException(e.Message);
                 }
             }

@@ -1,0 +1,32 @@
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using log4net.Appender;
+using log4net.Config;
+
+namespace TORDAFEN.NET.Tests
+{
+    /// <summary>
+    /// Keeps what the library logs through log4net, and finds free ports on 127.0.0.1.
+    /// </summary>
+    static class TestLog
+    {
+        static readonly MemoryAppender mem = new MemoryAppender();
+
+        static TestLog() { BasicConfigurator.Configure(mem); }
+
+        public static bool Has(string text)
+        {
+            return mem.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+        }
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}
