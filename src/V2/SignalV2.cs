@@ -53,10 +53,11 @@ namespace TORDAFEN.NET.V2
             U.Client.SendBufferSize = MAX_UDP_SIZE;
             IPAddress myself = IPAddress.Parse("127.0.0.1"); //내꺼
             IPAddress multicast = IPAddress.Parse(MULTICAST_IP);
-            U.Ttl = 0; //나가지 마라. 라우터 하나 거칠때 마다 -1
+            U.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0); //나가지 마라. 라우터 하나 거칠때 마다 -1
+            U.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, myself.GetAddressBytes()); //출력은 127.0.0.1 인터페이스
 
             U.JoinMulticastGroup(multicast, myself); //라우터에게 이 멀티캐스트 그룹에 참가 신청
-            U.Client.Bind(new IPEndPoint(myself, MULTICAST_PORT)); //클라이언트와 바인드하여 받을 준비
+            U.Client.Bind(new IPEndPoint(IPAddress.Any, MULTICAST_PORT)); //입력은 어떤 ip로도 가능, 바인드하여 받을 준비
             ipsend = new IPEndPoint(multicast, MULTICAST_PORT);
         }
 

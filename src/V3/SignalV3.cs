@@ -74,9 +74,10 @@ namespace TORDAFEN.NET.V3
 
             IPAddress myself = IPAddress.Parse("127.0.0.1");
             IPAddress multicast = IPAddress.Parse(MULTICAST_IP);
-            U.Ttl = (short)0; //나가지 마라. 라우터 하나 거칠때 마다 -1
+            U.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 0); //나가지 마라. 라우터 하나 거칠때 마다 -1
+            U.Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, myself.GetAddressBytes()); //출력은 127.0.0.1 인터페이스
             U.JoinMulticastGroup(multicast, myself); //라우터에게 이 멀티캐스트 그룹에 참가 신청
-            U.Client.Bind(new IPEndPoint(myself, PortNo)); //클라이언트와 바인드하여 받을 준비
+            U.Client.Bind(new IPEndPoint(IPAddress.Any, PortNo)); //입력은 어떤 ip로도 가능, 바인드하여 받을 준비
             ipsend = new IPEndPoint(multicast, PortNo); //Send시 사용할 대상
         }
 
