@@ -82,7 +82,7 @@ namespace TORDAFEN.NET.FTP
             StreamReader sr = new StreamReader(res.GetResponseStream());
             // The listing is split on both CR and LF, and empty entries are dropped, so CRLF and
             // LF servers give the same list.
-            String[] aa = sr.ReadToEnd().Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            String[] aa = sr.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             List<string> rr = new List<string>();
             foreach (var a in aa)
             {
