@@ -14,6 +14,8 @@ namespace TORDAFEN.NET.Tests
 {
     public class NetworkTest
     {
+        public NetworkTest() { TestLog.Configure(); }
+
         static TcpComm Comm(bool active, int port)
         {
             return new TcpComm { Active = active, PortNo = port, T5 = 1, T6 = 1, RetryCnt = 5 };

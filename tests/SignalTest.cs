@@ -13,6 +13,8 @@ namespace TORDAFEN.NET.Tests
 {
     public class SignalTest
     {
+        public SignalTest() { TestLog.Configure(); }
+
         static T Next<T>(BlockingCollection<T> q)
         {
             T v;

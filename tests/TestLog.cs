@@ -13,7 +13,13 @@ namespace TORDAFEN.NET.Tests
     {
         static readonly MemoryAppender mem = new MemoryAppender();
 
-        static TestLog() { BasicConfigurator.Configure(mem); }
+        /// <summary>
+        /// Call before the library logs what a test looks for.
+        /// </summary>
+        public static void Configure()
+        {
+            lock (mem) if (!log4net.LogManager.GetRepository().Configured) BasicConfigurator.Configure(mem);
+        }
 
         public static bool Has(string text)
         {
