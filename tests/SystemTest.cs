@@ -38,10 +38,16 @@ namespace TORDAFEN.NET.Tests
             var fw = new FileWatcher { Path = dir };
             bool open = true;
             fw.OnFileChanged += e => seen.Add(e.Name + (open ? " while open" : ""));
-            // Watch enables events from a pool task; other tests' blocking calls must not delay it.
-            ThreadPool.SetMinThreads(16, 16);
             fw.Watch();
-            Thread.Sleep(1000);
+            // Watch enables events later, from a pool task: probe until the watcher is live.
+            string name = null;
+            for (int i = 0; i < 20 && name == null; i++)
+            {
+                File.WriteAllText(Path.Combine(dir, "probe" + i), "");
+                seen.TryTake(out name, 500);
+            }
+            Assert.NotNull(name);
+            while (seen.TryTake(out name, 300)) { }
             string file = Path.Combine(dir, "a.txt");
             using (var w = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
@@ -50,7 +56,6 @@ namespace TORDAFEN.NET.Tests
                 Thread.Sleep(700);
                 open = false;
             }
-            string name;
             Assert.True(seen.TryTake(out name, 10000), "no event");
             Assert.Equal("a.txt", name);
             Assert.Equal(new[] { file }, FileUtils.GetFiles(dir, "*.txt", true));
@@ -79,23 +84,27 @@ namespace TORDAFEN.NET.Tests
             spy.Close();
         }
 
+        static bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 50 && !done(); i++) Thread.Sleep(100);
+            return done();
+        }
+
         [Fact]
         public void ProcessesStartRedirectAndKill()
         {
             string dir = TempDir();
-            string sleeper = Path.Combine(dir, "tordsleep");
+            string name = "ts" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            string sleeper = Path.Combine(dir, name);
             File.Copy("/bin/sleep", sleeper);
-            Assert.True(ProcessUtils.Start(sleeper, "30"));
-            Assert.True(ProcessUtils.Start(sleeper, dir, "30"));
-            Thread.Sleep(300);
-            Assert.Equal(2, ProcessUtils.GetProcessCount("tordsleep"));
-            Assert.True(ProcessUtils.Kill(ProcessUtils.GetProcess("tordsleep").Id));
-            Thread.Sleep(300);
-            Assert.Equal(1, ProcessUtils.GetProcessCount("tordsleep"));
-            ProcessUtils.Kill("tordsleep");
-            Thread.Sleep(300);
-            Assert.Equal(0, ProcessUtils.GetProcessCount("tordsleep"));
-            Assert.Throws<AssertException>(() => ProcessUtils.GetProcess("tordsleep"));
+            Assert.True(ProcessUtils.Start(sleeper, "10"));
+            Assert.True(ProcessUtils.Start(sleeper, dir, "10"));
+            Assert.True(Until(() => ProcessUtils.GetProcessCount(name) == 2));
+            Assert.True(ProcessUtils.Kill(ProcessUtils.GetProcess(name).Id));
+            Assert.True(Until(() => ProcessUtils.GetProcessCount(name) == 1));
+            ProcessUtils.Kill(name);
+            Assert.True(Until(() => ProcessUtils.GetProcessCount(name) == 0));
+            Assert.Throws<AssertException>(() => ProcessUtils.GetProcess(name));
 
             ProcessUtils.StartWaitForExit("/bin/sh", dir, "-c \"echo done > out.txt\"");
             Assert.Equal("done", File.ReadAllText(Path.Combine(dir, "out.txt")).Trim());
