@@ -32,7 +32,8 @@ namespace TORDAFEN.NET.Tests
                 $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={peer}") { UseShellExecute = false });
             for (int i = 0; i < 50 && !(File.Exists(port) && File.Exists(peer)); i++) Thread.Sleep(100);
             device = new SerialPort(peer) { ReadTimeout = 2000 };
-            device.Open();
+            try { device.Open(); }
+            catch { socat.Kill(); throw; }
         }
 
         public void Dispose()
