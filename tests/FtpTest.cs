@@ -49,11 +49,6 @@ namespace TORDAFEN.NET.Tests
             return new FTPClient { IpAddress = "127.0.0.1", Port = port, User = "tester", Password = password };
         }
 
-        static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
-        }
-
         [Fact]
         public void FtpClientAgainstAServer()
         {
@@ -75,7 +70,7 @@ namespace TORDAFEN.NET.Tests
 
             string b = Path.Combine(root, "b.txt");
             ftp.UploadFileAsync("b.txt", a);
-            WaitFor(() => File.Exists(b) && new FileInfo(b).Length == 5);
+            TestLog.Until(() => File.Exists(b) && new FileInfo(b).Length == 5);
             Thread.Sleep(300);
             Assert.True(ftp.ChangeFileName("b.txt", "c.txt"));
             Assert.True(File.Exists(Path.Combine(root, "c.txt")));

@@ -84,12 +84,6 @@ namespace TORDAFEN.NET.Tests
             spy.Close();
         }
 
-        static bool Until(Func<bool> done)
-        {
-            for (int i = 0; i < 50 && !done(); i++) Thread.Sleep(100);
-            return done();
-        }
-
         [Fact]
         public void ProcessesStartRedirectAndKill()
         {
@@ -99,11 +93,11 @@ namespace TORDAFEN.NET.Tests
             File.Copy("/bin/sleep", sleeper);
             Assert.True(ProcessUtils.Start(sleeper, "10"));
             Assert.True(ProcessUtils.Start(sleeper, dir, "10"));
-            Assert.True(Until(() => ProcessUtils.GetProcessCount(name) == 2));
+            Assert.True(TestLog.Until(() => ProcessUtils.GetProcessCount(name) == 2));
             Assert.True(ProcessUtils.Kill(ProcessUtils.GetProcess(name).Id));
-            Assert.True(Until(() => ProcessUtils.GetProcessCount(name) == 1));
+            Assert.True(TestLog.Until(() => ProcessUtils.GetProcessCount(name) == 1));
             ProcessUtils.Kill(name);
-            Assert.True(Until(() => ProcessUtils.GetProcessCount(name) == 0));
+            Assert.True(TestLog.Until(() => ProcessUtils.GetProcessCount(name) == 0));
             Assert.Throws<AssertException>(() => ProcessUtils.GetProcess(name));
 
             ProcessUtils.StartWaitForExit("/bin/sh", dir, "-c \"echo done > out.txt\"");

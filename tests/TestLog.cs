@@ -7,7 +7,7 @@ using log4net.Config;
 namespace TORDAFEN.NET.Tests
 {
     /// <summary>
-    /// Keeps what the library logs through log4net, and finds free ports on 127.0.0.1.
+    /// Keeps what the library logs through log4net, finds free ports on 127.0.0.1 and waits for a condition.
     /// </summary>
     static class TestLog
     {
@@ -24,6 +24,15 @@ namespace TORDAFEN.NET.Tests
         public static bool Has(string text)
         {
             return mem.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+        }
+
+        /// <summary>
+        /// Polls done for up to 5 seconds; its last answer.
+        /// </summary>
+        public static bool Until(System.Func<bool> done)
+        {
+            for (int i = 0; i < 50 && !done(); i++) System.Threading.Thread.Sleep(100);
+            return done();
         }
 
         public static int FreePort()

@@ -47,8 +47,7 @@ namespace TORDAFEN.NET.TCP {
 
         /// <summary>
         /// Maps a receive timeout (inner SocketError.TimedOut, or WouldBlock as Mono on Linux
-        /// reports it) to SocketTimeoutException; every
-        /// other IOException is returned unchanged.
+        /// reports it) to SocketTimeoutException; every other IOException is returned unchanged.
         /// </summary>
         private IOException ChkException(IOException e) {
             if (e.InnerException is SocketException) {
