@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using TORDAFEN.NET.IO;
 using TORDAFEN.NET.Utils;
@@ -57,15 +58,21 @@ namespace TORDAFEN.NET.Tests
             var outputter = new ConsoleOutputter();
             Assert.Throws<AssertException>(() => outputter.Output());
             outputter.TextBox = box;
-            outputter.LinesWaterMark = 3;
+            outputter.LinesWaterMark = 4;
             try
             {
                 outputter.Output();
                 form.Invoke(new Action(() => Console.Write("from ui\n")));
                 Console.Write("from worker\n");
-                Assert.Equal("from ui\nfrom worker\n", (string)form.Invoke(new Func<string>(() => box.Text)));
+                Console.Write('!');
+                Console.WriteLine();
+                Assert.Equal("from ui\nfrom worker\n!\n", (string)form.Invoke(new Func<string>(() => box.Text)));
                 form.Invoke(new Action(() => { Console.WriteLine("three"); Console.WriteLine("four"); }));
                 Assert.Equal("four\n", (string)form.Invoke(new Func<string>(() => box.Text)));
+                var started = new ManualResetEvent(false);
+                var worker = Task.Run(() => { started.Set(); for (int i = 0; i < 100; i++) Console.Write("w"); });
+                IAsyncResult ui = form.BeginInvoke(new Action(() => { started.WaitOne(); for (int i = 0; i < 100; i++) Console.Write("u"); }));
+                Assert.True(ui.AsyncWaitHandle.WaitOne(5000) && worker.Wait(5000), "writers deadlocked");
             }
             finally { Console.SetOut(original); }
             form.Invoke(new Action(form.Close));

@@ -63,7 +63,7 @@ namespace TORDAFEN.NET.Tests
             File.WriteAllText(a, "alpha");
             Assert.True(ftp.UploadFile("sub/a.txt", a));
             Assert.Equal("alpha", File.ReadAllText(Path.Combine(root, "sub", "a.txt")));
-            Assert.Contains(ftp.ListDirectory("/sub/"), n => n.EndsWith("a.txt"));
+            Assert.Contains(ftp.ListDirectory("sub"), n => n.EndsWith("a.txt"));
             string back = Path.Combine(local, "back.txt");
             ftp.DownloadFile("sub/a.txt", back);
             Assert.Equal("alpha", File.ReadAllText(back));

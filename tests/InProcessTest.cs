@@ -40,6 +40,8 @@ namespace TORDAFEN.NET.Tests
         private Config() { }
         public const int MODE_FAST = 2;
         public int Echo(int v) { return v * 2; }
+        private int Secret { get; set; }
+        private void Hidden() { }
     }
 
     public class InProcessTest
@@ -63,6 +65,7 @@ namespace TORDAFEN.NET.Tests
             Assert.Equal(4.0, new[] { 7, 1, 5, 3 }.FwMedian());
             Assert.Equal("(2) A_B", new[] { "A", "B" }.FwLog(x => x, "_"));
             Assert.Equal(new[] { "a", "b" }, "a;;b".FwSplit(';'));
+            Assert.True(" ".FwEmpty(true));
             Assert.Equal(Color.Blue, Color.Red.FwEnumOf("blue"));
             Assert.Equal(2, Color.Blue.FwIntOf());
             Assert.Equal("Light green", Color.Green.GetDescriptionFromEnumValue());
@@ -177,6 +180,9 @@ namespace TORDAFEN.NET.Tests
             Assert.Same(Config.Instance, Config.Instance);
             Assert.Equal(8, AssemblyUtils.Invoke(Config.Instance, "Echo", 4));
             Assert.Throws<AssertException>(() => AssemblyUtils.Invoke(row, "Nope"));
+            Assert.True(AssemblyUtils.IsPublicProperty(typeof(Dictionary<int, int>), "Keys"));
+            Assert.False(AssemblyUtils.IsPublicProperty(typeof(Config), "Secret"));
+            Assert.False(AssemblyUtils.IsPublicMethod(typeof(Config), "Hidden"));
             Assert.Equal("TORDAFEN.NET utility library", AssemblyUtils.FlowareVersion);
             Assert.Equal(typeof(MemoryBuffer).Assembly.GetName().Version.ToString(), AssemblyUtils.GetVersion(new MemoryBuffer()));
 

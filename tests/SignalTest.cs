@@ -64,6 +64,9 @@ namespace TORDAFEN.NET.Tests
             Assert.Equal("later", Next(atB)[0].StrV);
             Assert.True(sw.ElapsedMilliseconds >= 450, "sent at " + sw.ElapsedMilliseconds);
             Assert.Empty(atA);
+            var silent = new SignalV3 { PortNo = port };
+            silent.Init();
+            Assert.Equal("pong", silent.Request(3f, "ping", 1)[0].StrV);
 
             Assert.Throws<AssertException>(() => a.Send("x", null));
             Assert.Throws<AssertException>(() => a.Request(0f, "x"));

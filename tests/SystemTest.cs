@@ -38,17 +38,8 @@ namespace TORDAFEN.NET.Tests
             var fw = new FileWatcher { Path = dir };
             bool open = true;
             fw.OnFileChanged += e => seen.Add(e.Name + (open ? " while open" : ""));
-            fw.Watch();
-            // Watch enables events later, from a pool task: probe until the watcher is live.
-            string name = null;
-            for (int i = 0; i < 20 && name == null; i++)
-            {
-                File.WriteAllText(Path.Combine(dir, "probe" + i), "");
-                seen.TryTake(out name, 500);
-            }
-            Assert.NotNull(name);
-            while (seen.TryTake(out name, 300)) { }
             string file = Path.Combine(dir, "a.txt");
+            fw.Watch();
             using (var w = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 Assert.True(FileUtils.IsFileLocked(new FileInfo(file)), "not locked");
@@ -56,6 +47,7 @@ namespace TORDAFEN.NET.Tests
                 Thread.Sleep(700);
                 open = false;
             }
+            string name;
             Assert.True(seen.TryTake(out name, 10000), "no event");
             Assert.Equal("a.txt", name);
             Assert.Equal(new[] { file }, FileUtils.GetFiles(dir, "*.txt", true));

@@ -75,6 +75,7 @@ namespace TORDAFEN.NET.FTP
         public List<string> ListDirectory(string dir)
         {
             CheckCredential();
+            dir = this._adjust_remote_path(dir);
             var req = (FtpWebRequest)WebRequest.Create(GetRemoteUri(dir));
             req.Credentials = credentials;
             req.Method = WebRequestMethods.Ftp.ListDirectory;

@@ -42,6 +42,7 @@ namespace TORDAFEN.NET.FileSystem
 
             fsw.Created += _FileChanged;
             fsw.Error += _Error;
+            fsw.EnableRaisingEvents = true;
 
             Task.Run(()=>ThreadProc());
 
@@ -59,9 +60,6 @@ namespace TORDAFEN.NET.FileSystem
         }
         void ThreadProc()
         {
-            // Events are enabled on the worker thread, after the loop's task has started.
-            fsw.EnableRaisingEvents = true;
-
             for (; ; ) /* thread interrupt processing */
             {
                 try

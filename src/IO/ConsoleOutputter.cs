@@ -36,6 +36,8 @@ namespace TORDAFEN.NET.IO
             public RichTextBox rtb;
             public int linesWaterMark = 2048;
             readonly object lock1 = new object();
+            public override void Write(char value) { Write(value.ToString()); }
+            public override void Write(char[] buffer, int index, int count) { Write(new string(buffer, index, count)); }
             /// <summary>
             /// Each write appends text and then scrolls to the caret. Every exception, including
             /// the one from a null text box, is swallowed so that console output can never bring

@@ -62,13 +62,5 @@ namespace TORDAFEN.NET.LINQ
             // Empty entries are dropped, so "a;;b" gives two parts.
             return v.Split(seps, StringSplitOptions.RemoveEmptyEntries);
         }
-
-        /// <summary>
-        /// String empty check..
-        /// </summary>
-        public static bool FwEmpty(this string v, bool trim = false)
-        {
-            return v.empty(trim);
-        }
     }
 }

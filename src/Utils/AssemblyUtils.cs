@@ -11,6 +11,7 @@ namespace TORDAFEN.NET.Utils
     {
         private AssemblyUtils() { }
         const string NULL = "null";
+        const BindingFlags ALL_MEMBERS = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         [Obsolete("Use EmbedResRead")]
         public static string ReadEmbedded(Assembly assm, string resName, Encoding e)
@@ -54,15 +55,14 @@ namespace TORDAFEN.NET.Utils
 
         public static bool IsPublicProperty(Type type, string propName)
         {
-            var propInfo = type.GetProperty(propName);
+            var propInfo = type.GetProperty(propName, ALL_MEMBERS);
             Assert.NotNull(propInfo, "{0}'s {1} not exist property", type, propName);
-            // Reports whether the property's type is public, not the property itself.
-            return propInfo.PropertyType.IsPublic;
+            return propInfo.GetAccessors(false).Length > 0;
         }
 
         public static bool IsPublicMethod(Type type, string methodName)
         {
-            var methodInfo = type.GetMethod(methodName);
+            var methodInfo = type.GetMethod(methodName, ALL_MEMBERS);
             Assert.NotNull(methodInfo, "{0}'s {1} not exist method", type, methodName);
             return methodInfo.IsPublic;
         }

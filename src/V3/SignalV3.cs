@@ -301,7 +301,7 @@ namespace TORDAFEN.NET.V3
                         continue;
                     }
                     MemoryBuffer recd = Read(isize); //나머지 읽기
-                    if (OnMessage != null) qQ.Enqueue(recd);
+                    qQ.Enqueue(recd);
                 }
                 catch (Exception e)
                 {
