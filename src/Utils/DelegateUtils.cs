@@ -10,8 +10,7 @@ namespace TORDAFEN.NET.Utils
     {
         static Logger logger = Logger.GetLogger();
         // Calls waiting for each control's thread, in the order they were made.
-        static readonly Dictionary<ISynchronizeInvoke, Queue<KeyValuePair<Delegate, object[]>>> posted =
-            new Dictionary<ISynchronizeInvoke, Queue<KeyValuePair<Delegate, object[]>>>();
+        static readonly Dictionary<ISynchronizeInvoke, Queue<Action>> posted = new Dictionary<ISynchronizeInvoke, Queue<Action>>();
 
         /// <summary>
         /// Calls every handler of d, which may be null, with args. A handler whose target is a
@@ -40,10 +39,10 @@ namespace TORDAFEN.NET.Utils
         {
             lock (posted)
             {
-                Queue<KeyValuePair<Delegate, object[]>> q;
+                Queue<Action> q;
                 bool first = !posted.TryGetValue(si, out q);
-                if (first) posted[si] = q = new Queue<KeyValuePair<Delegate, object[]>>();
-                q.Enqueue(new KeyValuePair<Delegate, object[]>(h, args));
+                if (first) posted[si] = q = new Queue<Action>();
+                q.Enqueue(() => h.DynamicInvoke(args));
                 if (!first) return;
             }
             si.BeginInvoke(new Action(() => Drain(si)), null);
@@ -51,15 +50,15 @@ namespace TORDAFEN.NET.Utils
 
         static void Drain(ISynchronizeInvoke si)
         {
-            Queue<KeyValuePair<Delegate, object[]>> q;
+            Queue<Action> q;
             lock (posted)
             {
                 q = posted[si];
                 posted.Remove(si);
             }
-            foreach (var call in q)
+            foreach (Action call in q)
             {
-                try { call.Key.DynamicInvoke(call.Value); }
+                try { call(); }
                 catch (Exception e) { logger.E(e); }
             }
         }
