@@ -44,8 +44,7 @@ namespace TORDAFEN.NET.Tests
                 AppUtils.LogGlobalException();
                 f.Paint += (s, e) => { if (!thrown) { thrown = true; throw new InvalidOperationException("boom on ui"); } };
             });
-            for (int i = 0; i < 50 && !TestLog.Has("boom on ui"); i++) Thread.Sleep(100);
-            Assert.True(TestLog.Has("boom on ui"));
+            Assert.True(TestLog.Until(() => TestLog.Has("boom on ui")));
             form.Invoke(new Action(form.Close));
         }
 

@@ -30,7 +30,7 @@ namespace TORDAFEN.NET.Tests
             string peer = Path.Combine(dir, "peer");
             socat = Process.Start(new ProcessStartInfo("socat",
                 $"pty,raw,echo=0,link={port} pty,raw,echo=0,link={peer}") { UseShellExecute = false });
-            for (int i = 0; i < 50 && !(File.Exists(port) && File.Exists(peer)); i++) Thread.Sleep(100);
+            TestLog.Until(() => File.Exists(port) && File.Exists(peer));
             device = new SerialPort(peer) { ReadTimeout = 2000 };
             try { device.Open(); }
             catch { socat.Kill(); throw; }
