@@ -128,7 +128,9 @@ namespace TORDAFEN.NET.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, DeviceReads(3));
             device.Write(new byte[] { 5, 6, 0x41, 0x42, 0x0D, 7, 8 }, 0, 7);
             Assert.Equal(new byte[] { 5, 6 }, sv.Read(2).ToBytes);
-            Assert.Equal("AB", sv.ReadTo(0x0D).ToAscii);
+            MemoryBuffer line = sv.ReadTo(0x0D);
+            Assert.Equal("AB", line.ToAscii);
+            Assert.Equal(0x41, line.Read1Byte());
             sv.Ignore(1);
             Assert.Equal(8, sv.Read(1).Read1Byte());
             sv.Close();

@@ -316,9 +316,12 @@ namespace TORDAFEN.NET.TCP {
                 try {
                     logger.I("TCP {0} LISTENING", Comm.PortNo);
                     var listener = new TcpListener(IPAddress.Any, Comm.PortNo);
-                    listener.Start();
-                    DefSckOpt(listener.AcceptTcpClient());
-                    listener.Stop();
+                    try {
+                        listener.Start();
+                        DefSckOpt(listener.AcceptTcpClient());
+                    } finally {
+                        listener.Stop();
+                    }
                     break;
                 } catch (SocketException e) {
                     logger.W("TCP {0} LISTEN ERROR {1}", Comm.PortNo, TcpUtils.GetTcpErrMsg(e));

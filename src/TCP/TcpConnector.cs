@@ -287,8 +287,6 @@ namespace TORDAFEN.NET.TCP {
                 LogOrEvent("TCP CONNECTED {0}<{1}", Port, client.Client.RemoteEndPoint);
 
                 this.SetTcpClient(client);
-
-                StopListen();
             } catch (SocketException se) {
                 LogOrEvent("TCP LISTEN ERROR PASSIVE({0}) ERRCODE:{1} {2}", Port, se.ErrorCode, se.Message);
                 LockUtils.WaitK(1);
@@ -297,6 +295,8 @@ namespace TORDAFEN.NET.TCP {
             } catch (System.Exception e) {
                 logger.E(e);
                 LogOrEvent("TCP LISTEN ERROR PASSIVE({0}) {1}", Port, e.Message);
+            } finally {
+                StopListen();
             }
         }
 
@@ -336,8 +336,8 @@ namespace TORDAFEN.NET.TCP {
                         break;
                     } catch (SocketException se) {
                         LogOrEvent("TCP {0} CONNECT ERROR ERRCODE:{1} {2}", IPClient, se.ErrorCode, se.Message);
-                        CloseSocket();
-                        if (i <= retryCount - 1)
+                        client.Close();
+                        if (i < retryCount - 1)
                             LockUtils.Wait(sleep_ms);
                     }
                 }
@@ -363,16 +363,17 @@ namespace TORDAFEN.NET.TCP {
         }
 
         public void TryOneConnect() {
+            TcpClient client = null;
             try {
                 ChkTcpInfo();
-                TcpClient client = new TcpClient();
+                client = new TcpClient();
                 LogOrEvent("TCP CONNECTING {0}", IPClient);
                 client.Connect(IPClient);
                 this.SetTcpClient(client);
                 LogOrEvent("TCP CONNECTED {0}>{1}", client.Client.LocalEndPoint, IPClient);
             } catch (SocketException se) {
                 LogOrEvent("TCP CONNECT ERROR {0} ({1}) {2}", IPClient, se.ErrorCode, se.Message);
-                CloseSocket();
+                client?.Close();
             } catch (ThreadAbortException e) {
                 throw e;
             } catch (System.Exception e) {

@@ -59,6 +59,7 @@ namespace TORDAFEN.NET.V2
                     break;
                 mb.Append(vread);
             }
+            mb.PosChange(0);
             return mb;
         }
 

@@ -60,12 +60,18 @@ namespace TORDAFEN.NET.V2
                 {
                     logger.I("TCP {0} LISTENING", Comm.PortNo);
                     TcpListener tl = new TcpListener(IPAddress.Any, Comm.PortNo);
-                    tl.Start();
-                    TcpClient tclt = tl.AcceptTcpClient();
-                    DefSckOpt(tclt);
-                    // The listener stops after the first accept, so only one client is served per
-                    // Init call.
-                    tl.Stop();
+                    try
+                    {
+                        tl.Start();
+                        TcpClient tclt = tl.AcceptTcpClient();
+                        DefSckOpt(tclt);
+                    }
+                    finally
+                    {
+                        // The listener stops after the first accept, or when listening fails, so
+                        // only one client is served per Init call and a retry can bind again.
+                        tl.Stop();
+                    }
                     break; // success to listen
                 }
                 catch (SocketException se)

@@ -297,7 +297,16 @@ namespace TORDAFEN.NET.V3
 
                     if (!dd.ContainsKey(ipep)) dd.Add(ipep, new OneIcp(this, ipep));
 
-                    dd[ipep].Append(recd);
+                    try
+                    {
+                        dd[ipep].Append(recd);
+                    }
+                    catch (Exception bad)
+                    {
+                        // A malformed message drops that sender's partial data; polling goes on.
+                        logger.E(bad);
+                        dd.Remove(ipep);
+                    }
                 }
             }
             catch (ObjectDisposedException idle)

@@ -84,7 +84,7 @@ namespace TORDAFEN.NET.V3
         /// <param name="args">Allow string,int,float,enum,byte[],bool </param>
         public void Send(params object[] args)
         {
-            if (ipsend == null) Init();
+            lock (U) { if (ipsend == null) Init(); }
             if (args.Length == 0) return;
             Assert.IsFalse(args.Any(x => x == null), "Args contain null");
             qW.Enqueue(args);
