@@ -24,7 +24,10 @@ namespace TORDAFEN.NET.Tests
         public string Name;
         public Node Next;
         public Node[] Kids;
+        public string Tag { get; set; }
     }
+
+    public class Leaf : Node { }
 
     public class Row : Poco
     {
@@ -56,6 +59,7 @@ namespace TORDAFEN.NET.Tests
             Assert.Equal(new[] { 4, 5, 1 }, xs.FwContains(x => x, new[] { 4, 5, 1 }));
             Assert.Equal(new[] { 1, 4, 2 }, xs.FwTake(x => x, 1, 2));
             Assert.Equal(new[] { 5, 1, 4, 2, 3 }, xs.FwDistinct(x => x));
+            Assert.Equal(new[] { 1, 3 }, new[] { new Node { Id = 1 }, new Node { Id = 2 }, new Node { Id = 3, Name = "c" } }.FwDistinct(n => n.Name).Select(n => n.Id));
             Assert.True(xs.FwNothing(x => x > 5));
             Assert.Equal(1290, 1291.FwBlur(10));
             Assert.True("4".FwBtw(3, 5));
@@ -75,6 +79,7 @@ namespace TORDAFEN.NET.Tests
             Assert.True(NumUtils.IsMultiple(6, 3));
             Assert.Equal("bc", StringUtils.Substring("a[bc]d", "[", "]"));
             Assert.Equal(string.Empty, StringUtils.QuietSubstring("abc", "[", "]"));
+            Assert.False(StringUtils.HasTwoParams("ab", "[[[[", "]"));
             Assert.Throws<AssertException>(() => xs.FwNth(3, 3));
             Assert.Throws<AssertException>(() => xs.FwTake(x => x, 9, 2));
             Assert.Throws<AssertException>(() => LibAssert.AreEqual(1, 2, "{0} is not {1}", 1, 2));
@@ -103,6 +108,8 @@ namespace TORDAFEN.NET.Tests
             Assert.Same(copy.Kids[0], copy.Kids[1]);
             Assert.Same(copy.Next, copy.Kids[0]);
             Assert.Equal("a", ObjectCopyUtils.SerializableDeepClone(a).Name);
+            Assert.Equal(2, ObjectCopyUtils.DeepClone(new[] { new[] { 1, 2 } })[0][1]);
+            Assert.Equal("t", ObjectCopyUtils.DeepClone(new Leaf { Tag = "t" }).Tag);
             Assert.Throws<AssertException>(() => SznUtils.Serialize(new Row()));
         }
 

@@ -37,9 +37,10 @@ namespace TORDAFEN.NET.Tests
             var seen = new BlockingCollection<string>();
             var fw = new FileWatcher { Path = dir };
             bool open = true;
-            fw.OnFileChanged += e => seen.Add(e.Name + (open ? " while open" : ""));
+            fw.OnFileChanged += e => { if (e.Name == "bad.txt") throw new IOException("bad"); seen.Add(e.Name + (open ? " while open" : "")); };
             string file = Path.Combine(dir, "a.txt");
             fw.Watch();
+            File.WriteAllText(Path.Combine(dir, "bad.txt"), "x");
             using (var w = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 Assert.True(FileUtils.IsFileLocked(new FileInfo(file)), "not locked");
@@ -50,6 +51,7 @@ namespace TORDAFEN.NET.Tests
             string name;
             Assert.True(seen.TryTake(out name, 10000), "no event");
             Assert.Equal("a.txt", name);
+            File.Delete(Path.Combine(dir, "bad.txt"));
             Assert.Equal(new[] { file }, FileUtils.GetFiles(dir, "*.txt", true));
             Assert.True(FileUtils.DeleteFileIfExist(dir));
             Assert.False(Directory.Exists(dir));

@@ -87,7 +87,9 @@ namespace TORDAFEN.NET.FileSystem
                         }
                         catch (System.Exception e)
                         {
+                            // A failing handler or file check drops this event; later ones go on.
                             logger.E(e);
+                            break;
                         }
                     }
                 }

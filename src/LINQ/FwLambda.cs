@@ -157,7 +157,7 @@ namespace TORDAFEN.NET.LINQ
         /// </summary>
         public static IEnumerable<TSource> FwTake<TSource, T>(this IEnumerable<TSource> source, Func<TSource, T> selector, T from, T to)
         {
-            Assert.NotNull(source.Count() > 0, "FwTake source empty");
+            Assert.IsTrue(source.Count() > 0, "FwTake source empty");
             var ll = source.ToList();
             // Matching uses Equals on the selected value, and the first match wins.
             var fromIdx = ll.FindIndex(x => selector(x).Equals(from));
@@ -204,12 +204,12 @@ namespace TORDAFEN.NET.LINQ
 
             public bool Equals(TSource source, TSource other)
             {
-                return _selector(source).Equals(_selector.Invoke(other));
+                return EqualityComparer<TComp>.Default.Equals(_selector(source), _selector.Invoke(other));
             }
 
             public int GetHashCode(TSource source)
             {
-                return _selector(source).GetHashCode();
+                return EqualityComparer<TComp>.Default.GetHashCode(_selector(source));
             }
         }
     }

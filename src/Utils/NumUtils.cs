@@ -24,7 +24,8 @@ namespace TORDAFEN.NET.Utils {
             //重複した数値は返さない。65535回試行してみて駄目だったら値とする
             int limit = 0;
             while (limit < 65535) {
-                int p = _rand.Next(min, max + 1);
+                int p;
+                lock (_rand) p = _rand.Next(min, max + 1);
                 if (p.Equals(randV)) {
                     limit++;
                     continue;

@@ -76,8 +76,7 @@ namespace TORDAFEN.NET.Utils {
                 if (circular.ContainsKey(obj))
                     return circular[obj];
 
-                string typeName = type.FullName.Replace("[]", string.Empty);
-                Type elementType = Type.GetType(typeName + ", " + type.Assembly.FullName);
+                Type elementType = type.GetElementType();
                 Array array = obj as Array;
                 Array copied = Array.CreateInstance(elementType, array.Length);
                 circular[obj] = copied;
@@ -103,7 +102,10 @@ namespace TORDAFEN.NET.Utils {
                 circular[obj] = result;
 
 
-                FieldInfo[] fields = type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                // Base classes' private fields are only listed on the class that declares them.
+                List<FieldInfo> fields = new List<FieldInfo>();
+                for (Type t = type; t != null; t = t.BaseType)
+                    fields.AddRange(t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly));
 
                 foreach (FieldInfo field in fields) {
                     

@@ -46,6 +46,7 @@ namespace TORDAFEN.NET.Utils {
             //""も指定しないとドライブが変った際にフォルダが見つからない。
             string startCmd = string.Format(@"CMD /C START """" /D ""{0}"" ""{1}""{2}", folder, appExecPath, sArg);
             rk.SetValue(processName, startCmd);
+            rk.Close();
 
             logger.I("Register Auto Start Process [{0}]", startCmd);
         }
@@ -59,7 +60,7 @@ namespace TORDAFEN.NET.Utils {
             RegistryKey rk = Registry.LocalMachine.OpenSubKey(REG_CURR_VER_RUN, true);
             if (null == rk) {
                 logger.W(@"HKLM {0} Not Found Registry -> Create SubKey",  ProcessUtils.REG_CURR_VER_RUN);
-                Registry.LocalMachine.CreateSubKey(ProcessUtils.REG_CURR_VER_RUN);
+                Registry.LocalMachine.CreateSubKey(ProcessUtils.REG_CURR_VER_RUN).Close();
                 rk = Registry.LocalMachine.OpenSubKey(REG_CURR_VER_RUN, true);
             }
             return rk;
@@ -223,7 +224,7 @@ namespace TORDAFEN.NET.Utils {
             info.FileName = path;
             process.StartInfo = info;
 
-            return process.Start();
+            using (process) return process.Start();
         }
 
 
@@ -275,7 +276,11 @@ namespace TORDAFEN.NET.Utils {
             process.Start();
             process.BeginErrorReadLine();
 
-            return process.StandardOutput.ReadToEnd();
+            using (process) {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
 
 

@@ -43,7 +43,7 @@ namespace TORDAFEN.NET.Utils {
 
         public static Boolean HasTwoParams(string org, string start, string end) {
             int st = org.IndexOf(start);
-            int en = org.IndexOf(end, st + start.Length);
+            int en = st > -1 ? org.IndexOf(end, st + start.Length) : -1;
             return st > -1 && en > -1;
         }
 
