@@ -79,11 +79,12 @@ namespace TORDAFEN.NET.FTP
             var req = (FtpWebRequest)WebRequest.Create(GetRemoteUri(dir));
             req.Credentials = credentials;
             req.Method = WebRequestMethods.Ftp.ListDirectory;
-            FtpWebResponse res = (FtpWebResponse)req.GetResponse();
-            StreamReader sr = new StreamReader(res.GetResponseStream());
-            // The listing is split on both CR and LF, and empty entries are dropped, so CRLF and
-            // LF servers give the same list.
-            String[] aa = sr.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            String[] aa;
+            using (FtpWebResponse res = (FtpWebResponse)req.GetResponse())
+            using (StreamReader sr = new StreamReader(res.GetResponseStream()))
+                // The listing is split on both CR and LF, and empty entries are dropped, so CRLF and
+                // LF servers give the same list.
+                aa = sr.ReadToEnd().Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             List<string> rr = new List<string>();
             foreach (var a in aa)
             {
@@ -107,8 +108,9 @@ namespace TORDAFEN.NET.FTP
                 var req = (FtpWebRequest)WebRequest.Create(GetRemoteUri(PATH_SEPARATOR));
                 req.Credentials = credentials;
                 req.Method = WebRequestMethods.Ftp.PrintWorkingDirectory;
-                FtpWebResponse res = (FtpWebResponse)req.GetResponse();
-                String s = res.StatusDescription;
+                String s;
+                using (FtpWebResponse res = (FtpWebResponse)req.GetResponse())
+                    s = res.StatusDescription;
                 s = StringUtils.Substring(s, "\"", "\"");
                 return s;
             }
@@ -136,7 +138,7 @@ namespace TORDAFEN.NET.FTP
                 req.Credentials = credentials;
                 req.RenameTo = change;
                 req.Method = WebRequestMethods.Ftp.Rename;
-                req.GetResponse();
+                req.GetResponse().Close();
 
                 logger.I("FTP rename succeed [{0} > {1}]", logging_curr_remote_path, change);
 
@@ -165,10 +167,9 @@ namespace TORDAFEN.NET.FTP
                 var req = (FtpWebRequest)WebRequest.Create(remoteUri);
                 req.Credentials = credentials;
                 req.Method = WebRequestMethods.Ftp.MakeDirectory;
-                FtpWebResponse response = (FtpWebResponse)req.GetResponse();
-                StreamReader sr = new StreamReader(response.GetResponseStream());
-
-                sr.ReadToEnd();
+                using (FtpWebResponse response = (FtpWebResponse)req.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                    sr.ReadToEnd();
 
                 logger.I("FTP Make Dir Success {0}", logging_dir);
 
@@ -201,10 +202,9 @@ namespace TORDAFEN.NET.FTP
                     var req = (FtpWebRequest)WebRequest.Create(remoteUri);
                     req.Credentials = credentials;
                     req.Method = WebRequestMethods.Ftp.DeleteFile;
-                    FtpWebResponse response = (FtpWebResponse)req.GetResponse();
-                    StreamReader sr = new StreamReader(response.GetResponseStream());
-
-                    sr.ReadToEnd();
+                    using (FtpWebResponse response = (FtpWebResponse)req.GetResponse())
+                    using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                        sr.ReadToEnd();
 
                     logger.I("FTP Delete Success {0}",remoteUri);
 
