@@ -60,11 +60,6 @@ namespace TORDAFEN.NET
             return trim ? v.Trim().Length == 0 : v.Length == 0;
         }
 
-        internal static string fff(this string source, params object[] args)
-        {
-            return string.Format(source, args);
-        }
-
         public static bool bytesT(this Type source)
         {
             return source.Equals(Poco.T_BYTEARR);

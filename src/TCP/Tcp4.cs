@@ -196,14 +196,14 @@ namespace TORDAFEN.NET.TCP {
                 return new byte[0];
             } else if (size > MaxBufSize) {
                 // can happen when not big/little
-                throw new IOException(LinqEx.fff("Read size({0}) > MaxBufSize({1})", size, MaxBufSize));
+                throw new IOException(LinqEx.format("Read size({0}) > MaxBufSize({1})", size, MaxBufSize));
             }
             Assert.IsTrue(Connected, "Not connected");
             try {
                 // SocketTimeout
                 byte[] bs = RR.ReadBytes(size);
                 if (size != bs.Length) {
-                    throw new EndOfStreamException(LinqEx.fff("EndOfStreamException exp[{0}] read[{1}]", size, bs.Length));
+                    throw new EndOfStreamException(LinqEx.format("EndOfStreamException exp[{0}] read[{1}]", size, bs.Length));
                 } else {
                     return bs;
                 }
