@@ -54,27 +54,27 @@ namespace TORDAFEN.NET.Utils
         {
             ushort[] table = new ushort[256];
 
-            ushort jng, tmp;
+            ushort crc, tmp;
             for (ushort i = 0; i < table.Length; i++)
             {
-                jng = 0;
+                crc = 0;
                 tmp = i;
 
                 for (byte j = 0; j < 8; j++)
                 {
                     // Reflected form, processing the least significant bit first, to match
                     // Crc16IBM.
-                    if (((jng ^ tmp) & 0x0001) != 0)
+                    if (((crc ^ tmp) & 0x0001) != 0)
                     {
-                        jng = (ushort)((jng >> 1) ^ poly);
+                        crc = (ushort)((crc >> 1) ^ poly);
                     }
                     else
                     {
-                        jng = (ushort)(jng >> 1);
+                        crc = (ushort)(crc >> 1);
                     }
                     tmp = (ushort)(tmp >> 1);
                 }
-                table[i] = jng;
+                table[i] = crc;
             }
             return table;
         }
