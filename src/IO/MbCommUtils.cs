@@ -9,10 +9,10 @@ namespace TORDAFEN.NET.IO
     {
         static ushort[] crcTable;
         /// <summary>
-        /// 0xA001 is the reflected form of the CRC-16 polynomial, and the table is built once per
-        /// process.
+        /// POLY_16_IBM is the reflected form of the CRC-16 polynomial, and the table is built once
+        /// per process.
         /// </summary>
-        static MbCommUtils() => crcTable = ChksumUtils.Crc16GenTable(0xA001);
+        static MbCommUtils() => crcTable = ChksumUtils.Crc16GenTable(ChksumUtils.POLY_16_IBM);
 
         /// <summary>
         /// This is an 8-byte request: unit, function, big-endian start address, big-endian word
