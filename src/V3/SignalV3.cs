@@ -138,7 +138,7 @@ namespace TORDAFEN.NET.V3
                 {
                     object[] args = qW.Dequeue(); //인수로 들어온 데이터들
                     //들어온 타입대로 이진화
-                    List<MemoryBuffer> ll = new List<MemoryBuffer>(CODE_STRING);
+                    List<MemoryBuffer> ll = new List<MemoryBuffer>(16);
                     args.FwEach(x => Encode(ll, x));
                     MemoryBuffer mb = new MemoryBuffer(ll.Sum(x => x.Length) + 64);
                     mb.Fill(4, 0); //header space
