@@ -263,7 +263,7 @@ namespace TORDAFEN.NET.TCP {
         /// <summary>
         /// The lock keeps concurrent writes from interleaving on the stream.
         /// </summary>
-        internal void send(byte[] bs, int offset, int size) {
+        internal void Send(byte[] bs, int offset, int size) {
             Assert.IsTrue(Connected, "Not connected");
             var t = SwUtils.T;
             lock (lock1) {
@@ -300,7 +300,7 @@ namespace TORDAFEN.NET.TCP {
         }
 
         public virtual void Send(params byte[] bs) {
-            send(bs, 0, bs.Length);
+            Send(bs, 0, bs.Length);
         }
 
         public void Send(int i) {
