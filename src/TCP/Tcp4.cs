@@ -183,7 +183,7 @@ namespace TORDAFEN.NET.TCP {
         }
 
         public virtual MemoryBuffer Read(int size) {
-            return (MemoryBuffer)ReadBytes(size);
+            return ReadBytes(size);
         }
 
         /// <summary>

@@ -233,7 +233,7 @@ namespace TORDAFEN.NET.Utils
                     // Collections print their count, and strings longer than 1024 characters print
                     // their length.
                     if (obj is DateTime) { obj = ((DateTime)obj).ToString("yyMMdd HHmmss.fff"); }
-                    else if (obj is System.Collections.ICollection) { int cnt = (obj as System.Collections.ICollection).Count; obj = cnt; }
+                    else if (obj is System.Collections.ICollection) { obj = (obj as System.Collections.ICollection).Count; }
                     else if (obj is string) { string str = obj as string; int len = str.Length; if (len > 1024) obj = len; }
                 }
                 sb.format("{0}={1}{2}", propInfo.Name, obj, separation);

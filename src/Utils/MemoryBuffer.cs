@@ -705,7 +705,7 @@ namespace TORDAFEN.NET.Utils {
         public int ReadBeUshort() {
             byte[] bs = this.ReadBytes(2);
             Array.Reverse(bs); //BigEndianなので順番を入替
-            return (ushort)BitConverter.ToUInt16(bs, 0);
+            return BitConverter.ToUInt16(bs, 0);
         }
 
 
@@ -724,7 +724,7 @@ namespace TORDAFEN.NET.Utils {
         /// </summary>
         public int ReadLeUshort() {
             byte[] bs = this.ReadBytes(2);
-            return (ushort)BitConverter.ToUInt16(bs, 0);
+            return BitConverter.ToUInt16(bs, 0);
         }
 
         /// <summary>

@@ -81,7 +81,7 @@ namespace TORDAFEN.NET.Utils {
         /// </summary>
         /// <param name="args"></param>
         public static void AddMeStartUpProcess(params object[] args) {
-            string path = Application.ExecutablePath.ToString();
+            string path = Application.ExecutablePath;
             AddStartUpProcess(CurrentProcessName, path, args);
         }
 

@@ -22,8 +22,7 @@ namespace TORDAFEN.NET.Utils {
             using (MemoryStream _mem = new MemoryStream()) {
                 BinaryFormatter formatter = new BinaryFormatter();
                 formatter.Serialize(_mem, obj);
-                byte[] bs = _mem.ToArray();
-                return bs;
+                return _mem.ToArray();
             }
         }
 
