@@ -47,26 +47,26 @@ namespace TORDAFEN.NET.V3
 
                 all.Append(bs);
 
-                int RecvSize = all.Pos;
+                int recvSize = all.Pos;
 
                 // 헤더도 없음!
-                if (RecvSize < 4) return;
+                if (recvSize < 4) return;
                 
                 all.PosBegin();
 
-                int lastH = all.ReadLeInt();
+                int msgLength = all.ReadLeInt();
 
-                if (RecvSize >= lastH + 4)
+                if (recvSize >= msgLength + 4)
                 {
                     List<Item> items = new List<Item>(8);
 
-                    int CNT = all.Read1Byte();
+                    int count = all.Read1Byte();
 
-                    for (int n = 0; n < CNT; n++) Decode(all, items);
+                    for (int n = 0; n < count; n++) Decode(all, items);
 
                     DelegateUtils.Invoke(center.OnMessage, ipep, items);
 
-                    int rest = (RecvSize - lastH - 4);
+                    int rest = (recvSize - msgLength - 4);
                     if (rest > 0)
                     {
                         byte[] restbs = all.ReadBytes(rest);
@@ -81,7 +81,7 @@ namespace TORDAFEN.NET.V3
                 }
                 else
                 {
-                    all.PosChange(RecvSize);
+                    all.PosChange(recvSize);
                 }
             }
 
@@ -206,14 +206,10 @@ namespace TORDAFEN.NET.V3
 
             Assert.IsTrue(mb.Length < MAX_DATA_SIZE, "Max size 2mb, Input:{0}", mb.Length);
 
-            mb.PosBegin();
-
-            mb.AppendLeInt(mb.Length - 4);
-
-            int biggest = mb.Length / MAX_UDP_SIZE;
+            int unitCount = mb.Length / MAX_UDP_SIZE;
 
             mb.PosChange(0);
-            for (int n = 0; n < biggest; n++)
+            for (int n = 0; n < unitCount; n++)
                 U.Send(mb.ReadBytes(MAX_UDP_SIZE), MAX_UDP_SIZE, ipaddr);
 
             byte[] rbs = mb.ReadBytesRest();
