@@ -127,7 +127,7 @@ namespace TORDAFEN.NET.TCP {
 
         private void CbWriteAsync(IAsyncResult iar) {
             Socket socket = (Socket)iar.AsyncState;
-            int bytesSend = socket.EndSend(iar);
+            socket.EndSend(iar);
         }
 
         /// <summary>
@@ -395,7 +395,7 @@ namespace TORDAFEN.NET.TCP {
             var t = SwUtils.T;
             IAsyncResult result = client.BeginConnect(IpAddress, Port, null, null);
             WaitHandle handle = result.AsyncWaitHandle;
-            bool success = result.AsyncWaitHandle.WaitOne(timeout, false);
+            result.AsyncWaitHandle.WaitOne(timeout, false);
             try {
                 // Connected state is judged from the socket, not from the WaitOne result.
                 this.SetTcpClient(client);

@@ -142,7 +142,7 @@ namespace TORDAFEN.NET.V2
             // the socket's default connect timeout.
             var ar = tclt.BeginConnect(Comm.Ip, Comm.PortNo, null, null);
             var hdl = ar.AsyncWaitHandle;
-            var success = ar.AsyncWaitHandle.WaitOne(Comm.T2 * 1000, false);
+            ar.AsyncWaitHandle.WaitOne(Comm.T2 * 1000, false);
             try
             {
                 // DefSckOpt runs even after a timeout, so Sck points at the failed socket until
